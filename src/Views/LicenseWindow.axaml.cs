@@ -18,9 +18,9 @@ namespace NXConverter.Views
             if (!string.IsNullOrEmpty(savedKey))
             {
                 var existing = LicenseManager.ValidateLicense(savedKey);
-                if (existing.Valid && existing.Data != null)
+                if (existing.IsValid && existing.Info != null)
                 {
-                    ShowSuccessState(existing.Data);
+                    ShowSuccessState(existing.Info);
                 }
             }
             
@@ -42,20 +42,20 @@ namespace NXConverter.Views
             var key = LicenseKeyBox.Text?.Trim() ?? string.Empty;
             var result = LicenseManager.ValidateLicense(key);
 
-            if (result.Valid && result.Data != null)
+            if (result.IsValid && result.Info != null)
             {
                 // The key is persisted only after it validates, so a rejected paste never replaces
                 // the stored key.
                 SettingsManager.Current.LicenseKey = key;
                 SettingsManager.Save();
-                ShowSuccessState(result.Data);
+                ShowSuccessState(result.Info);
             }
             else
             {
                 LicenseKeyBox.BorderBrush = Brushes.Red;
                 if (ErrorMessage != null)
                 {
-                    ErrorMessage.Text = result.Message;
+                    ErrorMessage.Text = result.StatusMessage;
                     ErrorMessage.IsVisible = true;
                 }
             }

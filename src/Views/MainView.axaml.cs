@@ -202,7 +202,7 @@ public partial class MainView : UserControl
 	{
 		// The licence is checked before every file, not once per drop, so a batch stops logging
 		// work as soon as the check fails.
-		var (isValid, msg) = LicenseManager.ValidateLicense(SettingsManager.Current.LicenseKey);
+		var (isValid, msg, _) = Services.LicenseManager.ValidateLicense(SettingsManager.Current.LicenseKey);
 		if (!isValid) {
 			AddLog("[LICENSE] Invalid or missing license.", Avalonia.Media.Brushes.Red);
 			return;
