@@ -123,7 +123,7 @@ public partial class BugReportWindow : Window
             var content = new StringContent(json, Encoding.UTF8, "application/json");
 
             // 3. Post to Endpoint
-            var response = await client.PostAsync(REPORT_ENDPOINT, content);
+            var response = await client.PostAsync(Environment.GetEnvironmentVariable("DATCONVERTER_REPORT_ENDPOINT") ?? REPORT_ENDPOINT, content);
             // Any HTTP response counts as a result here, so a non-2xx status yields false and the
             // retry state. It does not throw.
             return response.IsSuccessStatusCode;
