@@ -250,6 +250,7 @@ public partial class MainView : UserControl
 
 			var options = new FilePickerSaveOptions {
 				Title = "Save Converted Excel File",
+				ShowOverwritePrompt = SettingsManager.Current.ConfirmOverwrite,
 				SuggestedFileName = Path.GetFileNameWithoutExtension(path) + ".xlsx",
 				SuggestedStartLocation = await topLevel.StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(path)),
 				FileTypeChoices =
@@ -294,6 +295,7 @@ public partial class MainView : UserControl
 
 			var options = new FilePickerSaveOptions {
 				Title = "Save Rebuilt Database File",
+				ShowOverwritePrompt = SettingsManager.Current.ConfirmOverwrite,
 				SuggestedFileName = Path.GetFileNameWithoutExtension(path) + ".dat",
 				SuggestedStartLocation = await topLevel.StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(path)),
 				FileTypeChoices =
