@@ -52,12 +52,12 @@ public class XlsxConverter
                     foreach (var req in required.Where(r => !codes.Contains(r, StringComparer.OrdinalIgnoreCase)))
                         AddError(results, $"Sheet '{ws.Name}': Class '{className}' missing required column '{req}'.");
                 }
-                foreach (var row in GetDataRows(ws, codes.Length)) {
+                foreach (var (rowNumber, values) in GetDataRows(ws, codes.Length)) {
                     for (int c = 0; c < codes.Length; c++) {
                         if (!_datConverter.ColumnMappings.TryGetValue(codes[c], out var def)) continue;
-                        var problem = CheckValue(GetCellText(row.Cell(c + 1)), def);
+                        var problem = CheckValue(values[c], def);
                         if (problem != null)
-                            AddError(results, $"Sheet '{ws.Name}', row {row.RowNumber()}, column '{GetCellText(ws.Cell(2, c + 1))}': {problem}");
+                            AddError(results, $"Sheet '{ws.Name}', row {rowNumber}, column '{GetCellText(ws.Cell(2, c + 1))}': {problem}");
                     }
                 }
             }
@@ -79,10 +79,8 @@ public class XlsxConverter
             AppendMetadata(sb, ws.Cell(1, 1));
             sb.AppendLine("FORMAT " + string.Join(" ", codes));
             AppendMetadata(sb, ws.Cell(1, 2));
-            foreach (var row in GetDataRows(ws, codes.Length)) {
-                var values = Enumerable.Range(1, codes.Length).Select(c => GetCellText(row.Cell(c)));
+            foreach (var (_, values) in GetDataRows(ws, codes.Length))
                 sb.AppendLine("DATA | " + string.Join(" | ", values));
-            }
             AppendMetadata(sb, ws.Cell(1, 3));
         }
         return sb.ToString();
@@ -138,12 +136,15 @@ public class XlsxConverter
         return match?.Groups[1].Value.Trim() ?? ws.Name;
     }
 
-    private static IEnumerable<IXLRow> GetDataRows(IXLWorksheet ws, int columnCount)
+    /// <summary>
+    /// The rows from 3 on that hold any value, each with one text per column.
+    /// </summary>
+    private static IEnumerable<(int RowNumber, string[] Values)> GetDataRows(IXLWorksheet ws, int columnCount)
     {
         int lastRow = ws.LastRowUsed()?.RowNumber() ?? 0;
         for (int r = 3; r <= lastRow; r++) {
-            var row = ws.Row(r);
-            if (Enumerable.Range(1, columnCount).Any(c => GetCellText(row.Cell(c)).Length > 0)) yield return row;
+            var values = Enumerable.Range(1, columnCount).Select(c => GetCellText(ws.Cell(r, c))).ToArray();
+            if (values.Any(v => v.Length > 0)) yield return (r, values);
         }
     }
 

@@ -79,12 +79,14 @@ public class ConverterTests
         var datPath = WriteDat(SampleDat);
         var xlsx = DatToXlsx(datPath);
         var converter = new XlsxConverter(_dat);
-        Assert.True(converter.ValidateXlsxFile(xlsx).IsValid, converter.ValidateXlsxFile(xlsx).ErrorMessage);
+        var xlsxCheck = converter.ValidateXlsxFile(xlsx);
+        Assert.True(xlsxCheck.IsValid, xlsxCheck.ErrorMessage);
 
         var back = Path.Combine(Path.GetDirectoryName(datPath)!, "back.dat");
         File.WriteAllText(back, converter.Convert(xlsx));
 
-        Assert.True(_dat.ValidateDatabaseFile(back).IsValid, _dat.ValidateDatabaseFile(back).ErrorMessage);
+        var datCheck = _dat.ValidateDatabaseFile(back);
+        Assert.True(datCheck.IsValid, datCheck.ErrorMessage);
         Assert.Equal(Normalize(SampleDat), Normalize(File.ReadAllText(back)));
     }
 
