@@ -36,6 +36,8 @@ public partial class MainView : UserControl
 
 		TopMenuBar.OpenRequested += async (s, e) => await OpenFileDialog();
 		LogTerminal.KeyDown += OnLogKeyDown;
+		// Tunnelled, so it runs before the pressed row handles the press and selects itself.
+		LogTerminal.AddHandler(PointerPressedEvent, LogTerminal_PointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 		LogTerminal.SelectionChanged += (s, e) => UpdateContextMenuHeader();
 
 		AddLog("[READY]", Avalonia.Media.Brushes.DarkGreen);
@@ -114,6 +116,8 @@ public partial class MainView : UserControl
 	/// </summary>
 	private void LogTerminal_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
 	{
+		// Only the left button drags, so the right-click that opens the context menu keeps the selection.
+		if (!e.GetCurrentPoint(LogTerminal).Properties.IsLeftButtonPressed) return;
 		_isDragging = true;
 		if (e.KeyModifiers == Avalonia.Input.KeyModifiers.None) {
 			LogTerminal.SelectedItems.Clear();
@@ -127,7 +131,8 @@ public partial class MainView : UserControl
 	private void LogTerminal_PointerMoved(object? sender, Avalonia.Input.PointerEventArgs e)
 	{
 		if (_isDragging) {
-			var visual = e.Source as Avalonia.Visual;
+			// The pressed row captures the pointer, so the row under it is found by hit-testing.
+			var visual = LogTerminal.InputHitTest(e.GetPosition(LogTerminal)) as Avalonia.Visual;
 			if (visual != null) {
 				var container = visual.GetSelfAndVisualAncestors().OfType<Avalonia.Controls.ListBoxItem>().FirstOrDefault();
 				if (container != null) {

@@ -168,4 +168,39 @@ public class WindowTests
         Assert.Equal(idle, BorderColour());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void Dragging_over_log_rows_selects_each_until_release_and_both_copies_take_them_in_log_order()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var view = (MainView)window.Content!;
+        foreach (var message in new[] { "second", "third", "fourth" })
+            view.LogEntries.Add(new LogEntry { Message = message, Color = Brushes.Black });
+        window.UpdateLayout();
+        var log = window.GetLogicalDescendants().OfType<ListBox>().Single(l => l.Name == "LogTerminal");
+        Point Row(int index) {
+            var row = (Control)log.ContainerFromIndex(index)!;
+            return row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), window)!.Value;
+        }
+
+        window.MouseDown(Row(0), MouseButton.Left);
+        window.MouseMove(Row(1), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(Row(2), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(Row(2), MouseButton.Left);
+        window.MouseMove(Row(3), RawInputModifiers.None);
+        var expected = "[READY]\nsecond\nthird".Replace("\n", Environment.NewLine);
+        window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+        Assert.Equal(expected, window.Clipboard!.GetTextAsync().Result);
+
+        // A right-click that opens the context menu keeps the dragged rows selected for its Copy Rows.
+        window.Clipboard.ClearAsync().Wait();
+        window.MouseDown(Row(1), MouseButton.Right);
+        window.MouseUp(Row(1), MouseButton.Right);
+        var copy = (MenuItem)log.ContextMenu!.Items[0]!;
+        Assert.Equal("Copy Rows", copy.Header);
+        TestSetup.Click(copy, MenuItem.ClickEvent);
+        Assert.Equal(expected, window.Clipboard.GetTextAsync().Result);
+        window.Close();
+    }
 }
