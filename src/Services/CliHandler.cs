@@ -116,7 +116,7 @@ namespace NXConverter.Services
             {
                 try
                 {
-                    if (await ProcessSingleFile(path, inputPaths.Count == 1)) successCount++;
+                    if (await ProcessSingleFile(path, inputPaths.Count == 1, inputPaths)) successCount++;
                 }
                 catch (Exception ex)
                 {
@@ -130,7 +130,7 @@ namespace NXConverter.Services
             return successCount == inputPaths.Count ? 0 : 1;
         }
 
-        private async Task<bool> ProcessSingleFile(string path, bool isSingleInput)
+        private async Task<bool> ProcessSingleFile(string path, bool isSingleInput, List<string> inputPaths)
         {
             string ext = Path.GetExtension(path).ToLower();
             string targetExt = ext == ".dat" ? ".xlsx" : ".dat";
@@ -158,9 +158,9 @@ namespace NXConverter.Services
                 }
             }
 
-            // Without -y an existing output is never replaced; the file is reported as skipped,
-            // not as an error.
-            if (File.Exists(finalDest) && !_forceOverwrite)
+            // Without -y an existing output is never replaced, and even with -y one that is also an
+            // input is not, so that input is not lost; the file is reported as skipped, not as an error.
+            if (File.Exists(finalDest) && (!_forceOverwrite || inputPaths.Any(p => Path.GetFullPath(p).Equals(Path.GetFullPath(finalDest), StringComparison.OrdinalIgnoreCase))))
             {
                 Log($"[SKIP] {Path.GetFileName(finalDest)} exists.");
                 return false;
