@@ -114,10 +114,9 @@ public class DatConverter
             var trimmedLine = line.Trim();
             if (string.IsNullOrWhiteSpace(trimmedLine)) continue;
             if (trimmedLine.StartsWith("#CLASS", StringComparison.OrdinalIgnoreCase)) {
-                // Only the exact upper-case "#CLASS" is removed, although the test above ignores
-                // case, so "#class X" keeps its prefix in the class name.
-                currentClass = trimmedLine.Replace("#CLASS", "").Trim();
-                seenLibrfs.Clear(); hasSeqCol = false; librfIdx = -1; rtypeIdx = -1;
+                // The prefix is cut by its length, so "#class X" names class "X" like "#CLASS X".
+                currentClass = trimmedLine.Substring("#CLASS".Length).Trim();
+                seenLibrfs.Clear(); hasSeqCol = false; librfIdx = -1; rtypeIdx = -1; activeHeaders = null;
             }
             else if (trimmedLine.StartsWith("FORMAT", StringComparison.OrdinalIgnoreCase)) {
                 // The first token is the FORMAT keyword itself and the rest are column names. A
@@ -321,15 +320,15 @@ public class DatConverter
     }
 
     /// <summary>
-    /// Sheet names are cut to the 31-character limit. A clash adds _1, _2 and so on, cutting the
-    /// base again so the result stays within 31 characters.
+    /// Sheet names are cut to the 31-character limit. A clash in any letter case adds _1, _2 and so
+    /// on, cutting the base again so the result stays within 31 characters.
     /// </summary>
     private string GetSafeName(XLWorkbook wb, string name)
     {
         string baseName = name.Length > 31 ? name.Substring(0, 31) : name;
         string final = baseName;
         int i = 1;
-        while (wb.Worksheets.Any(x => x.Name == final)) {
+        while (wb.Worksheets.Any(x => x.Name.Equals(final, StringComparison.OrdinalIgnoreCase))) {
             string suffix = $"_{i++}";
             final = baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) + suffix : baseName + suffix;
         }

@@ -121,6 +121,7 @@ public class ConverterTests
     [InlineData("FORMAT SEQ LIBRF\nDATA | 1 | ab\nDATA | 2 | ab", null)]
     [InlineData("FORMAT LIBRF RTYPE\nDATA | ab | 1\nDATA | ab | 2\nDATA | .x | 2", null)]
     [InlineData("#CLASS A\nFORMAT LIBRF\nDATA | ab\n#CLASS B\nFORMAT LIBRF\nDATA | ab", null)]
+    [InlineData("#CLASS A\nFORMAT LIBRF\nDATA | ab\n#CLASS B\nDATA | cd", "Line 5: DATA record found before FORMAT")]
     public void Dat_validation_rules(string content, string? expectedError)
     {
         var result = _dat.ValidateDatabaseFile(WriteDat(content));
