@@ -104,8 +104,8 @@ public partial class MainView : UserControl
 		if (files is not null) {
 			// Files are processed one after another, and each may open its own save dialog.
 			// Awaiting each file keeps those dialogs from overlapping.
-			foreach (var folder in files) {
-				await ProcessFile(folder.Path.LocalPath);
+			foreach (var file in files) {
+				await ProcessFile(file.Path.LocalPath);
 			}
 		}
 	}
@@ -171,8 +171,8 @@ public partial class MainView : UserControl
 		// SelectedItems holds rows in the order they were picked. Sorting by position in
 		// LogEntries copies them in log order instead.
 		var sortedSelection = LogTerminal.SelectedItems.Cast<LogEntry>().OrderBy(x => LogEntries.IndexOf(x));
-		foreach (var rowStr in sortedSelection) {
-			sb.AppendLine(rowStr.Message);
+		foreach (var entry in sortedSelection) {
+			sb.AppendLine(entry.Message);
 		}
 
 		var topLevel = TopLevel.GetTopLevel(this);
