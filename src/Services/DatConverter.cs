@@ -244,8 +244,8 @@ public class DatConverter
                 headerBuilder.AppendLine(line.TrimEnd());
             }
             else if (t.StartsWith("FORMAT", StringComparison.OrdinalIgnoreCase)) {
-                var s = new DataSection { ClassName = currentClass ?? "Untitled", HeaderMetadata = headerBuilder.ToString().TrimEnd(), Headers = t.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray() };
-                currentSection = s; sections.Add(currentSection);
+                currentSection = new DataSection { ClassName = currentClass ?? "Untitled", HeaderMetadata = headerBuilder.ToString().TrimEnd(), Headers = t.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray() };
+                sections.Add(currentSection);
                 headerBuilder.Clear(); currentClass = null;
             }
             else {
