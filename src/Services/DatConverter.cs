@@ -233,8 +233,8 @@ public class DatConverter
 
         foreach (var line in File.ReadLines(inputPath))
         {
-            string t = line.Trim();
-            var match = classRegex.Match(t);
+            string trimmedLine = line.Trim();
+            var match = classRegex.Match(trimmedLine);
 
             if (match.Success) {
                 // A new class header closes the open section, so lines up to the next FORMAT
@@ -243,25 +243,25 @@ public class DatConverter
                 currentClass = match.Groups[1].Value.Trim();
                 headerBuilder.AppendLine(line.TrimEnd());
             }
-            else if (t.StartsWith("FORMAT", StringComparison.OrdinalIgnoreCase)) {
-                currentSection = new DataSection { ClassName = currentClass ?? "Untitled", HeaderMetadata = headerBuilder.ToString().TrimEnd(), Headers = t.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray() };
+            else if (trimmedLine.StartsWith("FORMAT", StringComparison.OrdinalIgnoreCase)) {
+                currentSection = new DataSection { ClassName = currentClass ?? "Untitled", HeaderMetadata = headerBuilder.ToString().TrimEnd(), Headers = trimmedLine.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray() };
                 sections.Add(currentSection);
                 headerBuilder.Clear(); currentClass = null;
             }
             else {
                 // An end marker closes a section only after it has rows; before that it is kept as
                 // internal metadata.
-                if ((t.StartsWith("#END_DATA") || t.StartsWith("#ENDDATA")) && currentSection != null && currentSection.HasStartedData) {
+                if ((trimmedLine.StartsWith("#END_DATA") || trimmedLine.StartsWith("#ENDDATA")) && currentSection != null && currentSection.HasStartedData) {
                     currentSection.FooterMetadata.AppendLine(line.TrimEnd()); 
                     currentSection = null; continue;
                 }
-                if (t.StartsWith("DATA", StringComparison.OrdinalIgnoreCase) && t.Substring(4).TrimStart().StartsWith("|") && currentSection != null) {
+                if (trimmedLine.StartsWith("DATA", StringComparison.OrdinalIgnoreCase) && trimmedLine.Substring(4).TrimStart().StartsWith("|") && currentSection != null) {
                     currentSection.HasStartedData = true;
                     // Values are trimmed and the DATA marker is skipped, so a row's cell i lines
                     // up with Headers[i].
                     currentSection.Rows.Add(line.Split('|').Select(v => v.Trim()).Skip(1).ToArray());
                 }
-                else if (t.StartsWith("#") || string.IsNullOrWhiteSpace(t)) {
+                else if (trimmedLine.StartsWith("#") || string.IsNullOrWhiteSpace(trimmedLine)) {
                     if (currentSection != null) {
                         if (currentSection.HasStartedData) currentSection.FooterMetadata.AppendLine(line.TrimEnd());
                         else currentSection.InternalMetadata.AppendLine(line.TrimEnd());
