@@ -24,7 +24,7 @@ public partial class BugReportWindow : Window
 
     private async void OnSubmitClick(object? sender, RoutedEventArgs e)
     {
-        // 1. Validation
+        // Validation
         if (string.IsNullOrWhiteSpace(SubjectBox.Text))
         {
             SubjectBox.BorderBrush = Brushes.Red;
@@ -81,7 +81,7 @@ public partial class BugReportWindow : Window
         {
             using var client = new HttpClient();
 
-            // 1. Gather logs only if checkbox is checked
+            // Gather logs only if checkbox is checked
             var logs = "User opted out of including logs.";
             // IsChecked is a nullable bool, so the indeterminate state counts as unchecked.
             if (IncludeLogsCheck.IsChecked == true)
@@ -106,7 +106,7 @@ public partial class BugReportWindow : Window
             // Check License status via LicenseManager
             bool licensed = await CheckLicense();
 
-            // 2. Construct JSON payload
+            // Construct JSON payload
             var reportData = new
             {
                 email = userEmail,
@@ -122,7 +122,7 @@ public partial class BugReportWindow : Window
             var json = JsonSerializer.Serialize(reportData);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            // 3. Post to Endpoint
+            // Post to Endpoint
             var response = await client.PostAsync(Environment.GetEnvironmentVariable("DATCONVERTER_REPORT_ENDPOINT") ?? REPORT_ENDPOINT, content);
             // Any HTTP response counts as a result here, so a non-2xx status yields false and the
             // retry state. It does not throw.
