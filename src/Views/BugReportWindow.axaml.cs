@@ -101,7 +101,6 @@ public partial class BugReportWindow : Window
             var userEmail = string.IsNullOrWhiteSpace(UserEmailBox.Text) ? "anonymous@reports.example" : UserEmailBox.Text;
             var finalSubject = "[BUG REPORT] " + SubjectBox.Text;
             var detailedDescription = DescriptionBox.Text;
-            var logPayload = logs;
 
             // Check License status via LicenseManager
             bool licensed = await CheckLicense();
@@ -112,7 +111,7 @@ public partial class BugReportWindow : Window
                 email = userEmail,
                 _subject = finalSubject,
                 message = detailedDescription,
-                diagnosticLog = logPayload,
+                diagnosticLog = logs,
                 version = "1.0.0.1", 
                 isLicensed = licensed,
                 licenseKey = SettingsManager.Current.LicenseKey, // Send current key if available
