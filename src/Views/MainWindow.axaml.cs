@@ -10,7 +10,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         
         // Set defaults from settings
-        Title = $"SeldeRo.com DAT Converter";
+        Title = "SeldeRo.com DAT Converter";
         // Restores the size saved on close; SettingsManager supplies the values.
         Width = SettingsManager.Current.WindowWidth;
         Height = SettingsManager.Current.WindowHeight;
